@@ -1,0 +1,55 @@
+using System;
+using System.Data.SQLite;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+using System.Web;
+using System.Web.Http;
+using ZB_WorkAttendanceAPI.Helper;
+using ZB_WorkAttendanceAPI.Model;
+using zkemkeeper;
+
+namespace ZB_WorkAttendanceAPI.Controller
+{
+    public class DevConnectTestController : ApiController
+    {
+        // GET: api/DevConnectTest
+        public async Task<DevConnectTestModel> Get(string DevId, string DevIp, string DevPort)
+        {
+            if (await TryConnectAsync(DevIp, DevPort))
+            {
+                return new DevConnectTestModel
+                {
+                    DevId = DevId,
+                    Result = true,
+                    Msg = "连接成功"
+                };
+            }
+            else
+            {
+                return new DevConnectTestModel
+                {
+                    DevId = DevId,
+                    Result = false,
+                    Msg = "连接失败"
+                };
+            }
+        }
+        
+        private Task<bool> TryConnectAsync(string DevIp, string DevPort)
+        {
+            return Task.Factory.StartNew(() =>
+            {
+                var dev =(CZKEM)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("00853A19-BD51-419B-9269-2DABE57EB61F")));
+                if (dev.Connect_Net(DevIp, int.Parse(DevPort)))
+                {
+                    return true;
+                }
+                else
+                {
+                    return false;
+                }
+            });
+        }
+
+    }
+}
