@@ -39,7 +39,7 @@ namespace ZB_WorkAttendanceAPI.Controller
         {
             return Task.Factory.StartNew(() =>
             {
-                var dev =(CZKEM)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("00853A19-BD51-419B-9269-2DABE57EB61F")));
+                var dev = new CZKEM();
                 if (dev.Connect_Net(DevIp, int.Parse(DevPort)))
                 {
                     return true;

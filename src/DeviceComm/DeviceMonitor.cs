@@ -198,9 +198,9 @@ namespace ZB_WorkAttendanceAPI.DeviceComm
             {
                 if (monitor.CZKEM == null)
                 {
-                    // A zkemkeeper CZKEM COM object is created by its CLSID, so the SDK must be
-                    // registered on the machine.
-                    monitor.CZKEM = (zkemkeeper.CZKEM)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("00853A19-BD51-419B-9269-2DABE57EB61F")));
+                    // A zkemkeeper CZKEM object is created through the SDK's interop class, so the
+                    // SDK must be registered on the machine.
+                    monitor.CZKEM = new zkemkeeper.CZKEM();
                 }
 
                 List<WAData> normalDataList = new List<WAData>();

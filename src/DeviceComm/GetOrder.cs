@@ -69,7 +69,7 @@ namespace ZB_WorkAttendanceAPI.DeviceComm
                                     IP = item.Dev_IP,
                                     Port = int.Parse(item.Dev_Port),
                                     SerialNumber =  item.Dev_SerialNumber,
-                                    CZKEM = (CZKEM)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("00853A19-BD51-419B-9269-2DABE57EB61F")))
+                                    CZKEM = new CZKEM()
                                 };
                                 if (!monitor.CZKEM.Connect_Net(monitor.IP, monitor.Port))
                                 {
