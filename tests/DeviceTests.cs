@@ -42,8 +42,10 @@ namespace ZB_WorkAttendanceAPI.Tests
         }
 
         [Fact]
-        public void TheTimedSyncReadsRecentPunchesOnceAndWritesTheSerialNumber()
+        public void TheTimedSyncReadsRecentPunchesOnceAndTheNextTickUploadsThem()
         {
+            // With the ERP server out of reach the rows stay at WA_Upload = 2.
+            service.SetConfig("ServicePort", ServiceFixture.FreePort().ToString());
             string recent = ServiceFixture.Now(-10), old = ServiceFixture.Now(-200);
             foreach (bool newFirmware in new[] { true, false })
             {
@@ -54,9 +56,6 @@ namespace ZB_WorkAttendanceAPI.Tests
             }
             Assert.True(ServiceFixture.Until(() => Rows("TS1").Rows.Count > 0 && Rows("TS2").Rows.Count > 0, 30));
 
-            // A reload restarts the timer: its next tick must add no duplicates.
-            service.Send(System.Net.Http.HttpMethod.Put, "api/Config", new[] { new { Name = "AsyncDataRange", Value = "120" } });
-            System.Threading.Thread.Sleep(20000);
             foreach (string devId in new[] { "TS1", "TS2" })
             {
                 DataTable rows = Rows(devId);
@@ -67,6 +66,12 @@ namespace ZB_WorkAttendanceAPI.Tests
                 Assert.Equal("SN-" + devId, rows.Rows[0]["Dev_SerialNumber"]);
                 Assert.Equal("SN-" + devId, SQLiteHelper.SQLite.ExecuteScalar("select Dev_SerialNumber from WADeviceInfo where Dev_ID = @devId;", new SQLiteParameter("@devId", devId)));
             }
+
+            // The reload restarts the timer: its next tick adds no duplicates and uploads the rows.
+            service.SetConfig("ServicePort", service.ErpPort);
+            Assert.True(ServiceFixture.Until(() => Rows("TS1").Rows[0]["WA_Upload"].ToString() == "4" && Rows("TS2").Rows[0]["WA_Upload"].ToString() == "4", 30));
+            Assert.Equal(1, Rows("TS1").Rows.Count);
+            Assert.Equal(1, Rows("TS2").Rows.Count);
         }
     }
 }

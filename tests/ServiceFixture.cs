@@ -16,7 +16,7 @@ namespace ZB_WorkAttendanceAPI.Tests
 {
     /// <summary>
     /// Starts the real service once, on a free loopback port, with a fresh cache and the terminal
-    /// stand-in's folder in a temporary directory.
+    /// stand-in's folder in a temporary directory, against the ERP server stand-in.
     /// </summary>
     public class ServiceFixture
     {
@@ -24,14 +24,19 @@ namespace ZB_WorkAttendanceAPI.Tests
         public readonly string Devices = Path.Combine(Path.GetTempPath(), "zkem-" + Guid.NewGuid().ToString("N"));
         public readonly string CachePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ZBWorkAttendance.dll");
         public readonly HttpClient Http = new HttpClient();
+        public readonly string ErpPort = FreePort().ToString();
+        public readonly StringWriter ErpOutput = new StringWriter();
 
         public ServiceFixture()
         {
             File.Delete(CachePath);
             Directory.CreateDirectory(Devices);
             Environment.SetEnvironmentVariable("ZKEM_DEVICES", Devices);
+            new ErpServer.ErpServer(Devices, "admin", "admin", ErpOutput).Start("http://127.0.0.1:" + ErpPort + "/");
             new ZBAPI().StartApiAsync(Url);
             Until(() => { try { return Http.GetAsync(Url + "api/Config").Result.IsSuccessStatusCode; } catch (Exception) { return false; } }, 30);
+            SetConfig("ServiceURL", "http://127.0.0.1/");
+            SetConfig("ServicePort", ErpPort);
         }
 
         public static int FreePort()
@@ -73,6 +78,14 @@ namespace ZB_WorkAttendanceAPI.Tests
         }
 
         public JToken Get(string path) => Send(HttpMethod.Get, path);
+
+        public void SetConfig(string name, string value) => Send(HttpMethod.Put, "api/Config", new[] { new { Name = name, Value = value } });
+
+        public string[] ErpLines()
+        {
+            lock (ErpOutput)
+                return ErpOutput.ToString().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+        }
 
         public static bool Until(Func<bool> condition, int seconds)
         {

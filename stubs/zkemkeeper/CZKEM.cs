@@ -31,6 +31,7 @@ namespace zkemkeeper
             public int VerifyMode { get; set; }
             public int InOutMode { get; set; }
             public string Time { get; set; }
+            [JsonIgnore]
             public DateTime At => DateTime.ParseExact(Time, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
         }
 
