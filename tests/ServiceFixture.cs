@@ -5,6 +5,7 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using Newtonsoft.Json;
@@ -29,6 +30,10 @@ namespace ZB_WorkAttendanceAPI.Tests
 
         public ServiceFixture()
         {
+            // The service joins BaseDirectory and its file names as a program's own domain gives it,
+            // with a trailing separator; the test runner's domain leaves it out.
+            var setup = (AppDomainSetup)typeof(AppDomain).GetProperty("SetupInformationNoCopy", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(AppDomain.CurrentDomain);
+            setup.ApplicationBase = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/') + "/";
             File.Delete(CachePath);
             Directory.CreateDirectory(Devices);
             Environment.SetEnvironmentVariable("ZKEM_DEVICES", Devices);
