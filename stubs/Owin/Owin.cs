@@ -69,7 +69,7 @@ namespace Microsoft.Owin.Host.HttpListener
                     HttpListenerContext context;
                     try { context = await listener.GetContextAsync(); }
                     catch (Exception) { return; }
-                    var handling = HandleAsync(context);
+                    _ = HandleAsync(context);
                 }
             });
         }
