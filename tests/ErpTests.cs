@@ -22,7 +22,7 @@ namespace ZB_WorkAttendanceAPI.Tests
         private static string Config(string name) =>
             (string)SQLiteHelper.SQLite.ExecuteScalar("select Value from WAServiceConfig where Name = @name;", new SQLiteParameter("@name", name));
 
-        private static object Device(string devId) =>
+        private static DataRow Device(string devId) =>
             SQLiteHelper.SQLite.ExecuteQuery("select * from WADeviceInfo where Dev_ID = @devId;", new SQLiteParameter("@devId", devId)).Rows[0];
 
         [Fact]
@@ -54,7 +54,7 @@ namespace ZB_WorkAttendanceAPI.Tests
                 new { Name = "Token", Value = "refused" },
                 new { Name = "TokenShelfLife", Value = DateTime.Now.AddDays(1).ToString("yyyy-MM-dd HH:mm:ss") }
             });
-            Assert.True(ServiceFixture.Until(() => Convert.ToInt32(((DataRow)Device("UP1"))["IsConnect"]) == 0, 20));
+            Assert.True(ServiceFixture.Until(() => Convert.ToInt32(Device("UP1")["IsConnect"]) == 0, 20));
             System.Threading.Thread.Sleep(1500);
             service.Terminal(port, new { SerialNumber = "UP1", NewFirmware = true, Logs = new[] { new { EnrollNumber = "4001", VerifyMode = 1, InOutMode = 0, Time = ServiceFixture.Now() } } });
 
@@ -76,7 +76,7 @@ namespace ZB_WorkAttendanceAPI.Tests
         {
             int port = service.Terminal(4392, new { SerialNumber = "REG1" });
             service.AddDevice("REG1", port, "REG1");
-            Assert.True(ServiceFixture.Until(() => Convert.ToInt32(((DataRow)Device("REG1"))["IsAsync"]) == 1, 80));
+            Assert.True(ServiceFixture.Until(() => Convert.ToInt32(Device("REG1")["IsAsync"]) == 1, 80));
             Assert.Contains(service.ErpLines(), l => l.StartsWith("/sysn/json/attendance/WorkAttendanceDevID.ashx") && l.Contains("\"REG1\""));
         }
 
