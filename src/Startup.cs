@@ -29,7 +29,7 @@ namespace ZB_WorkAttendanceAPI
             );
 
             config.Formatters.XmlFormatter.SupportedMediaTypes.Clear();
-            config.EnableCors(new System.Web.Http.Cors.EnableCorsAttribute("*", "*", "*"));
+            config.EnableCors(new System.Web.Http.Cors.EnableCorsAttribute(ZBAPI.OriginAddress.TrimEnd('/'), "*", "*"));
 
             appBuilder.UseWebApi(config);
         }

@@ -104,6 +104,10 @@ namespace ZB_WorkAttendanceAPI
         /// 设备自动空格设置
         /// </summary>
         internal static string AutoGetOrderPath = "/iclock/getrequest";
+        /// <summary>
+        /// API监听地址 跨域请求只允许来自该地址的页面
+        /// </summary>
+        internal static string OriginAddress = string.Empty;
 
         #region 对外方法
 
@@ -114,6 +118,7 @@ namespace ZB_WorkAttendanceAPI
         public Task StartApiAsync(string originAddress = "http://127.0.0.1:9370/")
         {
             Task task = null;
+            OriginAddress = originAddress;
             try
             {
                 LogHelper.Logger.Info("OWIN服务正在启动");

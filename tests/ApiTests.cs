@@ -66,19 +66,24 @@ namespace ZB_WorkAttendanceAPI.Tests
         }
 
         [Fact]
-        public void CrossOriginCallsGetTheAllowHeadersAndPreflightsAreAnswered()
+        public void OnlyTheServicesOwnOriginGetsTheAllowHeadersAndPreflights()
         {
+            string own = service.Url.TrimEnd('/');
             var get = new HttpRequestMessage(HttpMethod.Get, service.Url + "api/Config");
             get.Headers.Add("Origin", "http://erp.example");
-            Assert.Equal("*", service.Http.SendAsync(get).Result.Headers.GetValues("Access-Control-Allow-Origin").Single());
+            Assert.False(service.Http.SendAsync(get).Result.Headers.Contains("Access-Control-Allow-Origin"));
+            var other = new HttpRequestMessage(HttpMethod.Options, service.Url + "api/DevInfo");
+            other.Headers.Add("Origin", "http://erp.example");
+            other.Headers.Add("Access-Control-Request-Method", "DELETE");
+            Assert.False(service.Http.SendAsync(other).Result.Headers.Contains("Access-Control-Allow-Origin"));
 
             var preflight = new HttpRequestMessage(HttpMethod.Options, service.Url + "api/DevInfo");
-            preflight.Headers.Add("Origin", "http://erp.example");
+            preflight.Headers.Add("Origin", own);
             preflight.Headers.Add("Access-Control-Request-Method", "DELETE");
             preflight.Headers.Add("Access-Control-Request-Headers", "content-type");
             var response = service.Http.SendAsync(preflight).Result;
             Assert.True(response.IsSuccessStatusCode);
-            Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
+            Assert.Equal(own, response.Headers.GetValues("Access-Control-Allow-Origin").Single());
             Assert.Equal("DELETE", response.Headers.GetValues("Access-Control-Allow-Methods").Single());
             Assert.Equal("content-type", response.Headers.GetValues("Access-Control-Allow-Headers").Single());
         }
@@ -86,17 +91,20 @@ namespace ZB_WorkAttendanceAPI.Tests
         [Fact]
         public void DevConnectTestSucceedsOnlyForAnExistingTerminal()
         {
-            int port = service.Terminal(4371, new { SerialNumber = "CT1" });
+            // The terminal takes one session at a time: each test closes its own.
+            int port = service.Terminal(4371, new { SerialNumber = "CT1", MaxConnections = 1 });
             var ok = service.Get("api/DevConnectTest?DevId=T1&DevIp=127.0.0.1&DevPort=" + port);
             Assert.True((bool)ok["Result"]);
             Assert.Equal("连接成功", (string)ok["Msg"]);
+            Assert.Equal("连接成功", (string)service.Get("api/DevConnectTest?DevId=T1&DevIp=127.0.0.1&DevPort=" + port)["Msg"]);
             Assert.Equal("连接失败", (string)service.Get("api/DevConnectTest?DevId=T2&DevIp=127.0.0.1&DevPort=4999")["Msg"]);
         }
 
         [Fact]
         public void WorkTimeReadsAndWritesTheSixShortcutKeys()
         {
-            int port = service.Terminal(4372, new { SerialNumber = "WT1", Shortkeys = Enumerable.Range(1, 5).Select(i => Key(i, "K" + i)) });
+            // Room for the monitor, the timed sync and one call: each call closes its session.
+            int port = service.Terminal(4372, new { SerialNumber = "WT1", MaxConnections = 3, Shortkeys = Enumerable.Range(1, 5).Select(i => Key(i, "K" + i)) });
             service.AddDevice("WT1", port, "WT1");
 
             Assert.Equal("中间服务未找到该设备", (string)service.Get("api/WorkTime?DevId=NONE")["msg"]);

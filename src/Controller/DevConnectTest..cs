@@ -42,6 +42,7 @@ namespace ZB_WorkAttendanceAPI.Controller
                 var dev = new CZKEM();
                 if (dev.Connect_Net(DevIp, int.Parse(DevPort)))
                 {
+                    dev.Disconnect();
                     return true;
                 }
                 else

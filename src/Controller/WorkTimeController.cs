@@ -49,53 +49,61 @@ namespace ZB_WorkAttendanceAPI.Controller
                 };
                 return result;
             }
-            // These values are ref out-parameters for SSR_GetShortkey and are reused for every
-            // key. ID and K1 are received but not returned to the caller.
-            int ID = -1;
-            int K1 = -1;
-            var StateName = string.Empty;
-            int Time = -1;
-            string date = string.Empty;
-            List<AutoStateModel> stateModels = new List<AutoStateModel>();
-            //(F1-F6)
-            for (int i = 1; i <= 6; i++)
+            // The device session is closed on every path once it is open.
+            try
             {
-                // Keys 1 through 6 correspond to F1 through F6. Any single failed read aborts the
-                // whole request, so the caller gets either all six states or none.
-                if (EUserData.SSR_GetShortkey(i, ref ID, ref K1, ref StateName, ref Time, ref date))
+                // These values are ref out-parameters for SSR_GetShortkey and are reused for every
+                // key. ID and K1 are received but not returned to the caller.
+                int ID = -1;
+                int K1 = -1;
+                var StateName = string.Empty;
+                int Time = -1;
+                string date = string.Empty;
+                List<AutoStateModel> stateModels = new List<AutoStateModel>();
+                //(F1-F6)
+                for (int i = 1; i <= 6; i++)
                 {
-                    var state = new AutoStateModel();
-                    state.ID = i;
-                    // The device returns a fixed-size, NUL-padded name, so the text is cut at the
-                    // first '\0'. For example, "Work\0\0\0" becomes "Work". A leading NUL (index
-                    // 0) is not > 0, so that name passes through unchanged.
-                    state.StateName = StateName.IndexOf('\0') > 0 ? StateName.Substring(0, StateName.IndexOf('\0')) : StateName;
-                    // The device value received in Time is exposed to the client as
-                    // AutoStateEnable.
-                    state.AutoStateEnable = Time;
-                    state.StateTime = date;
-                    stateModels.Add(state);
-                }
-                else
-                {
-                    var result_1 = new AutoState
+                    // Keys 1 through 6 correspond to F1 through F6. Any single failed read aborts the
+                    // whole request, so the caller gets either all six states or none.
+                    if (EUserData.SSR_GetShortkey(i, ref ID, ref K1, ref StateName, ref Time, ref date))
                     {
-                        result = false,
-                        msg = "获取信息失败",
-                        Dev_Id = DevId
-                    };
-                    return result_1;
+                        var state = new AutoStateModel();
+                        state.ID = i;
+                        // The device returns a fixed-size, NUL-padded name, so the text is cut at the
+                        // first '\0'. For example, "Work\0\0\0" becomes "Work". A leading NUL (index
+                        // 0) is not > 0, so that name passes through unchanged.
+                        state.StateName = StateName.IndexOf('\0') > 0 ? StateName.Substring(0, StateName.IndexOf('\0')) : StateName;
+                        // The device value received in Time is exposed to the client as
+                        // AutoStateEnable.
+                        state.AutoStateEnable = Time;
+                        state.StateTime = date;
+                        stateModels.Add(state);
+                    }
+                    else
+                    {
+                        var result_1 = new AutoState
+                        {
+                            result = false,
+                            msg = "获取信息失败",
+                            Dev_Id = DevId
+                        };
+                        return result_1;
+                    }
                 }
-            }
 
-            var result2 = new AutoState
+                var result2 = new AutoState
+                {
+                    result = true,
+                    msg = "",
+                    data = stateModels,
+                    Dev_Id = DevId
+                };
+                return result2;
+            }
+            finally
             {
-                result = true,
-                msg = "",
-                data = stateModels,
-                Dev_Id = DevId
-            };
-            return result2;
+                EUserData.Disconnect();
+            }
         }
 
         ///<summary>
@@ -129,33 +137,41 @@ namespace ZB_WorkAttendanceAPI.Controller
                 return result;
             }
 
-            // Writes stop at the first key the device rejects, so keys numbered before the failure
-            // stay updated and the rest keep their old values.
-            for (int i = 1; i <= 6; i++)
+            // The device session is closed on every path once it is open.
+            try
             {
-                // Each key 1–6 must be present in the request. A missing ID leaves data null, and
-                // the next line then throws.
-                var data = stateModels.data.FirstOrDefault(t => t.ID == i);
-                // The second and third arguments are fixed at 1 and i - 1, so key 1 is written
-                // with 0, key 2 with 1, and so on. The client cannot set them.
-                if (!EUserData.SSR_SetShortkey(i, 1, i - 1, data.StateName, data.AutoStateEnable, data.StateTime))
+                // Writes stop at the first key the device rejects, so keys numbered before the failure
+                // stay updated and the rest keep their old values.
+                for (int i = 1; i <= 6; i++)
+                {
+                    // Each key 1–6 must be present in the request. A missing ID leaves data null, and
+                    // the next line then throws.
+                    var data = stateModels.data.FirstOrDefault(t => t.ID == i);
+                    // The second and third arguments are fixed at 1 and i - 1, so key 1 is written
+                    // with 0, key 2 with 1, and so on. The client cannot set them.
+                    if (!EUserData.SSR_SetShortkey(i, 1, i - 1, data.StateName, data.AutoStateEnable, data.StateTime))
+                    {
+                        var result = new ResultModel
+                        {
+                            result = false,
+                            msg = "更新信息失败"
+                        };
+                        return result;
+                    }
+                }
+
                 {
                     var result = new ResultModel
                     {
-                        result = false,
-                        msg = "更新信息失败"
+                        result = true,
+                        msg = ""
                     };
                     return result;
                 }
             }
-
+            finally
             {
-                var result = new ResultModel
-                {
-                    result = true,
-                    msg = ""
-                };
-                return result;
+                EUserData.Disconnect();
             }
         }
     }

@@ -1,7 +1,9 @@
 // Stand-in for the zkemkeeper terminal SDK's CZKEM object (a COM object that talks to an attendance
 // terminal over the network). No terminal can be had here: each terminal is one JSON file,
 // <IP>_<port>.json, in the folder named by the environment variable ZKEM_DEVICES (default: a folder
-// "devices" beside the binary), holding its SerialNumber, NewFirmware, Logs, Users and Shortkeys.
+// "devices" beside the binary), holding its SerialNumber, NewFirmware, Logs, Users and Shortkeys, and
+// optionally MaxConnections: how many sessions it takes at a time, as a terminal does; a session
+// lasts from a successful Connect_Net to Disconnect.
 // It has only the members the service calls; reads answer from the file, writes go back to it, and
 // after RegEvent each punch added to Logs raises OnAttTransactionEx.
 using Newtonsoft.Json;
@@ -20,6 +22,7 @@ namespace zkemkeeper
         {
             public string SerialNumber { get; set; }
             public bool NewFirmware { get; set; }
+            public int MaxConnections { get; set; }
             public List<Log> Logs { get; set; } = new List<Log>();
             public List<User> Users { get; set; } = new List<User>();
             public List<Shortkey> Shortkeys { get; set; } = new List<Shortkey>();
@@ -56,6 +59,7 @@ namespace zkemkeeper
         }
 
         private static readonly object fileLock = new object();
+        private static readonly Dictionary<string, int> sessions = new Dictionary<string, int>();
 
         private string path;
         private Queue<Log> logsRead = new Queue<Log>();
@@ -65,6 +69,7 @@ namespace zkemkeeper
         private int lastError;
         private Timer watcher;
         private int logsSeen;
+        private bool connected;
 
         public event _IZKEMEvents_OnAttTransactionExEventHandler OnAttTransactionEx;
 
@@ -74,11 +79,26 @@ namespace zkemkeeper
             if (string.IsNullOrEmpty(folder))
                 folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "devices");
             path = Path.Combine(folder, IPAdd + "_" + Portl + ".json");
-            return Load() != null;
+            Terminal terminal = Load();
+            lock (sessions)
+            {
+                sessions.TryGetValue(path, out int open);
+                if (terminal == null || (terminal.MaxConnections > 0 && open >= terminal.MaxConnections))
+                    return false;
+                sessions[path] = open + 1;
+                connected = true;
+                return true;
+            }
         }
 
         public void Disconnect()
         {
+            lock (sessions)
+            {
+                if (connected)
+                    sessions[path]--;
+                connected = false;
+            }
             watcher?.Dispose();
             watcher = null;
             path = null;
