@@ -85,10 +85,19 @@ namespace ZB_WorkAttendanceAPI.Tests
         {
             var user = new { EnrollNumber = "1001", Name = "Zhang San", Password = "123", Privilege = 14, Enabled = true, CardNumber = "12345" };
             int port = service.Terminal(4393, new { SerialNumber = "CMD1", NewFirmware = true, Users = new[] { user } });
-            File.WriteAllText(Path.Combine(service.Devices, "CMD1.txt"), "C:7:DATA UPDATE USERINFO PIN=1001\tName=Li Si\n");
-            service.AddDevice("CMD1", port, "CMD1");
+            File.WriteAllText(Path.Combine(service.Devices, "CMD1.txt"), "C:7:DATA UPDATE USERINFO PIN=1001\tName=Li Si\nC:8:DATA QUERY USERINFO PIN=1001\n"
+                + "C:10:DATA UPDATE USERINFO PIN=1002\nC:11:DATA UPDATE USERINFO PIN=A1\tName=Wang\n");
+            // A blank answer and a terminal that cannot be reached end that terminal's turn.
+            File.WriteAllText(Path.Combine(service.Devices, "BLANK1.txt"), "\n");
+            File.WriteAllText(Path.Combine(service.Devices, "OFF1.txt"), "C:9:DATA UPDATE USERINFO PIN=1001\tName=Li Si\n");
+            service.Send(System.Net.Http.HttpMethod.Post, "api/DevInfo", new[] { "BLANK1", "OFF1" }.Select(sn => new { Dev_Id = sn, Dev_SerialNumber = sn, Dev_Name = sn, Dev_Ip = "127.0.0.1", Dev_Port = "4999" })
+                .Concat(new[] { new { Dev_Id = "CMD1", Dev_SerialNumber = "CMD1", Dev_Name = "CMD1", Dev_Ip = "127.0.0.1", Dev_Port = port.ToString() } }).ToArray());
 
-            Assert.True(ServiceFixture.Until(() => service.ErpLines().Any(l => l.StartsWith("/iclock/getrequest ") && l.Contains("ID=7&Return=0&CMD=DATA")), 130));
+            string ack = null;
+            Assert.True(ServiceFixture.Until(() => (ack = service.ErpLines().FirstOrDefault(l => l.StartsWith("/iclock/getrequest ") && l.Contains("ID=7&"))) != null, 130));
+            Assert.Equal("/iclock/getrequest ID=7&Return=0&CMD=DATA ID=8&Return=0&CMD=DATA ID=10&Return=-1&CMD=DATA ID=11&Return=-1&CMD=DATA", ack);
+            Assert.Single(service.ErpLines(), l => l.StartsWith("/iclock/getrequest?SN=BLANK1"));
+            Assert.Single(service.ErpLines(), l => l.StartsWith("/iclock/getrequest?SN=OFF1"));
             var stored = service.ReadTerminal(port)["Users"].Single();
             Assert.Equal("Li Si", (string)stored["Name"]);
             Assert.Equal("123", (string)stored["Password"]);

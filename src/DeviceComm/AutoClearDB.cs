@@ -17,6 +17,8 @@ namespace ZB_WorkAttendanceAPI.DeviceComm
 
         public static void StartAutoClearDB()
         {
+            // A restart replaces the previous timer.
+            timer?.Dispose();
             timer = new System.Threading.Timer(new TimerCallback(CheckAndClearDB));
             // First run comes 10 seconds after start, then every 6 hours. A callback that takes
             // longer than that can overlap with the next one.

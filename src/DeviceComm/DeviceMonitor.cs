@@ -21,6 +21,8 @@ namespace ZB_WorkAttendanceAPI.DeviceComm
 
         private HttpClientHelper httpClient = new HttpClientHelper();
 
+        private Task asyncDevInfoTask;
+
         public static DeviceMonitor Instance
         {
             get
@@ -78,11 +80,14 @@ namespace ZB_WorkAttendanceAPI.DeviceComm
                     }
 
                     // The first sync runs 15 seconds after start, then every AsyncTimeSpan
-                    // minutes.
+                    // minutes. A restart replaces the previous timer.
+                    ZBAPI.timerCM?.Dispose();
                     ZBAPI.timerCM = new System.Threading.Timer(TimingAsyncData);
                     ZBAPI.timerCM.Change(new TimeSpan(0, 0, 15), new TimeSpan(0, ZBAPI.AsyncTimeSpan, 0));
 
-                    Task.Factory.StartNew(AsyncDevInfo);
+                    // The registration loop runs for the life of the process, so it is started once.
+                    if (asyncDevInfoTask == null)
+                        asyncDevInfoTask = Task.Factory.StartNew(AsyncDevInfo);
 
                     AutoClearDB.StartAutoClearDB();
 
@@ -122,7 +127,7 @@ namespace ZB_WorkAttendanceAPI.DeviceComm
                             monitorTask.Port = port;
                             monitorTask.DevId = dr["Dev_ID"].ToString().Trim();
                             // Each tick builds a new monitor and COM object per device, separate
-                            // from the long-running monitors in devMonitorList.
+                            // from the long-running monitors in devMonitorList; AsyncData disconnects it.
                             monitorTask.taskCancel = new CancellationTokenSource();
                             monitorTask.task = Task.Factory.StartNew(() => AsyncData(ref monitorTask), monitorTask.taskCancel.Token);
 
@@ -146,8 +151,8 @@ namespace ZB_WorkAttendanceAPI.DeviceComm
         {
             while (true)
             {
-                // This runs once a minute for the life of the process. Errors are swallowed so the
-                // loop never ends.
+                // This runs once a minute for the life of the process. Errors are logged and caught
+                // so the loop never ends.
                 Thread.Sleep(1 * 60 * 1000);
                 try
                 {
@@ -183,8 +188,7 @@ namespace ZB_WorkAttendanceAPI.DeviceComm
                 }
                 catch (Exception ex)
                 {
-
-
+                    LogHelper.Logger.Error(ex, "同步考勤设备编号异常");
                 }
             }
         }
@@ -358,6 +362,11 @@ namespace ZB_WorkAttendanceAPI.DeviceComm
             catch (Exception ex)
             {
                 LogHelper.Logger.Error(ex, string.Format("同步打卡机数据到缓存数据库异常, 设备{0}:{1}", monitor.IP, monitor.Port));
+            }
+            finally
+            {
+                // Each tick opens its own session, which is closed again here on every path.
+                monitor.CZKEM?.Disconnect();
             }
         }
 

@@ -51,6 +51,7 @@ namespace ZB_WorkAttendanceAPI.DeviceComm
                                 var resultStr = await httpClient.PostAsync(ZBAPI.AutoGetOrderUrl + "?SN=" + item.Dev_SerialNumber, "");
                                 if (string.IsNullOrWhiteSpace(resultStr))
                                 {
+                                    hasOrder = false;
                                     continue;
                                 }
                                 resultStr = resultStr.Trim();
@@ -74,10 +75,12 @@ namespace ZB_WorkAttendanceAPI.DeviceComm
                                 if (!monitor.CZKEM.Connect_Net(monitor.IP, monitor.Port))
                                 {
                                     LogHelper.Logger.Error($"{monitor.IP}:{monitor.Port}设备连接失败, 执行服务器下发的命令失败!");
+                                    hasOrder = false;
                                     continue;
                                 }
 
-                                List<string> CIDs = new List<string>();
+                                // 命令编号及执行结果 0:成功 -1:失败 每条命令都回复服务器 以免重复下发
+                                Dictionary<string, int> CIDs = new Dictionary<string, int>();
                                 var orders = resultStr.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
                                 foreach (var order in orders)
                                 {
@@ -85,6 +88,7 @@ namespace ZB_WorkAttendanceAPI.DeviceComm
                                         userInfosInMachine = GetAllUserInfoFromMachine(ref monitor);
                                     var keys = order.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                                     var CID = keys[0].Split(':');
+                                    CIDs[CID[1]] = -1;
                                     if (keys[1] == "UPDATE" && keys[2] == "USERINFO")
                                     {
                                         try
@@ -128,7 +132,8 @@ namespace ZB_WorkAttendanceAPI.DeviceComm
                                                             LogHelper.Logger.Info($"错误码:{nexterr}");
                                                         }
                                                     }
-                                                    CIDs.Add(CID[1]);
+                                                    else
+                                                        CIDs[CID[1]] = 0;
                                                 }
                                             }
                                         }
@@ -151,15 +156,17 @@ namespace ZB_WorkAttendanceAPI.DeviceComm
                                         int iPrivilege = 0;
                                         bool bEnable = true;
 
-                                        monitor.CZKEM.SSR_GetUserInfo(1, keyValues["PIN"], out sName, out sPwrd, out iPrivilege,
-                                                        out bEnable);
+                                        if (monitor.CZKEM.SSR_GetUserInfo(1, keyValues["PIN"], out sName, out sPwrd, out iPrivilege,
+                                                        out bEnable))
+                                            CIDs[CID[1]] = 0;
                                     }
                                 }
                                 userInfosInMachine = null;
+                                monitor.CZKEM.Disconnect();
                                 var postData = new StringBuilder();
-                                foreach (string cid in CIDs)
+                                foreach (var cid in CIDs)
                                 {
-                                    postData.AppendLine($"ID={cid}&Return=0&CMD=DATA");
+                                    postData.AppendLine($"ID={cid.Key}&Return={cid.Value}&CMD=DATA");
                                 }
                                 await httpClient.PostAsync(ZBAPI.AutoGetOrderUrl, postData.ToString());
                             }
