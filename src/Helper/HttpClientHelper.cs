@@ -21,8 +21,11 @@ namespace ZB_WorkAttendanceAPI.Helper
             {
                 lock (LockObj)
                 {
-                    client = new HttpClient();
-                    client.Timeout = new TimeSpan(0, 5, 0);
+                    if (client == null)
+                    {
+                        client = new HttpClient();
+                        client.Timeout = new TimeSpan(0, 5, 0);
+                    }
                 }
             }
             return client;

@@ -96,8 +96,8 @@ namespace ZB_WorkAttendanceAPI.Helper
                     catch (Exception ex)
                     {
                         LogHelper.Logger.Error(ex, sql);
-                        // InsertErrorLog calls back into ExecuteNonQuery, so if writing the log
-                        // itself fails, it tries to log again and can keep recursing.
+                        // InsertErrorLog calls back into ExecuteNonQuery; a failure of that insert
+                        // is not written to the table again.
                         InsertErrorLog(ex.ToString(), sql);
                         throw;
                     }
@@ -187,6 +187,7 @@ namespace ZB_WorkAttendanceAPI.Helper
                         {
                             sqliteTransaction.Rollback();
                             LogHelper.Logger.Error(ex);
+                            throw;
                         }
                     }
                 }
@@ -301,9 +302,8 @@ namespace ZB_WorkAttendanceAPI.Helper
                             try
                             {
                                 object obj = null;
-                                // Matches on the CLR type name, so "int", "long", "bool" and
-                                // "float" never match; those types, like Int64 and Boolean, fall
-                                // through to the raw-value default.
+                                // Matches on the CLR type name (Int32, Int64, Boolean, Single), so
+                                // "int" never matches and Int32 takes the "int32" case.
                                 switch (item.PropertyType.Name.ToLower())
                                 {
                                     case "string":
@@ -326,7 +326,7 @@ namespace ZB_WorkAttendanceAPI.Helper
                                         double.TryParse(row[item.Name].ToString(), out d);
                                         obj = d;
                                         break;
-                                    case "float":
+                                    case "single":
                                         float f = 0;
                                         float.TryParse(row[item.Name].ToString(), out f);
                                         obj = f;
@@ -341,15 +341,14 @@ namespace ZB_WorkAttendanceAPI.Helper
                                         byte.TryParse(row[item.Name].ToString(), out b);
                                         obj = b;
                                         break;
-                                    case "long":
+                                    case "int64":
                                         long l = 0;
                                         long.TryParse(row[item.Name].ToString(), out l);
                                         obj = l;
                                         break;
-                                    case "bool":
-                                        // This would hand a long to a bool property, and SetValue
-                                        // throws; the catch below swallows it.
-                                        obj = long.Parse(row[item.Name].ToString());
+                                    case "boolean":
+                                        // A non-zero number is true.
+                                        obj = long.Parse(row[item.Name].ToString()) != 0;
                                         break;
                                     case "datetime":
                                         // DateTime.Parse follows the current culture, and a cell
@@ -425,14 +424,32 @@ namespace ZB_WorkAttendanceAPI.Helper
             }
         }
 
+        [ThreadStatic]
+        private static bool insertingErrorLog;
+
         public void InsertErrorLog(string error, string errorSql)
         {
-            // A positional insert, so the table's columns have to be in the order errorSql, error,
-            // logTime.
-            SQLite.ExecuteNonQuery("insert into WAErrorDataLog values(@errorSql,@error,@logTime)",
-                new SQLiteParameter("@errorSql", errorSql),
-                new SQLiteParameter("@error", error),
-                new SQLiteParameter("@logTime", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")));
+            // When this insert fails, its own failure goes only to the log file, and the error
+            // being recorded is the one the caller gets.
+            if (insertingErrorLog)
+                return;
+            insertingErrorLog = true;
+            try
+            {
+                // A positional insert, so the table's columns have to be in the order errorSql, error,
+                // logTime.
+                SQLite.ExecuteNonQuery("insert into WAErrorDataLog values(@errorSql,@error,@logTime)",
+                    new SQLiteParameter("@errorSql", errorSql),
+                    new SQLiteParameter("@error", error),
+                    new SQLiteParameter("@logTime", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")));
+            }
+            catch (Exception)
+            {
+            }
+            finally
+            {
+                insertingErrorLog = false;
+            }
         }
     }
 }

@@ -32,6 +32,8 @@ namespace ZB_WorkAttendedAPI.Helper
                     }
                     catch (Exception ex)
                     {
+                        // Without a log file each write fails and is dropped inside WriteLog.
+                        logger = new LogHelper();
                     }
                 }
                 return logger;
@@ -51,6 +53,8 @@ namespace ZB_WorkAttendedAPI.Helper
         }
 
         private int maxLenth = 10000;
+        // Writers and ClearLog share the file one at a time.
+        private static readonly object fileLock = new object();
         /// <summary>
         /// 写日志
         /// </summary>
@@ -68,27 +72,33 @@ namespace ZB_WorkAttendedAPI.Helper
                 logs.Add(string.Format("{0} {1} {2}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss fff"), logType, message));
                 if (exception != null)
                     logs.Add(exception.ToString());
-                using (FileStream logFileStream = new FileStream(logPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read))
+                lock (fileLock)
                 {
-                    logFileStream.Position = logFileStream.Length;
-                    StreamWriter sw = new StreamWriter(logFileStream, Encoding.Default);
-                    foreach (var log in logs)
+                    using (FileStream logFileStream = new FileStream(logPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read))
                     {
-                        sw.WriteLine(log);
+                        logFileStream.Position = logFileStream.Length;
+                        StreamWriter sw = new StreamWriter(logFileStream, Encoding.Default);
+                        foreach (var log in logs)
+                        {
+                            sw.WriteLine(log);
+                        }
+                        sw.Flush();
                     }
-                    sw.Flush();
                 }
             }
             catch (Exception ex)
             {
                 try
                 {
-                    using (FileStream logFileStream = new FileStream(logPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read))
+                    lock (fileLock)
                     {
-                        logFileStream.Position = logFileStream.Length;
-                        StreamWriter sw = new StreamWriter(logFileStream, Encoding.Default);
-                        sw.WriteLine("日志错误 -- " + ex.ToString());
-                        sw.Flush();
+                        using (FileStream logFileStream = new FileStream(logPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read))
+                        {
+                            logFileStream.Position = logFileStream.Length;
+                            StreamWriter sw = new StreamWriter(logFileStream, Encoding.Default);
+                            sw.WriteLine("日志错误 -- " + ex.ToString());
+                            sw.Flush();
+                        }
                     }
                 }
                 catch (Exception)
@@ -190,12 +200,16 @@ namespace ZB_WorkAttendedAPI.Helper
         /// </summary>
         public void ClearLog()
         {
-            if (File.Exists(logPath))
+            lock (fileLock)
             {
-                string[] lines = File.ReadAllLines(logPath);
-                if (lines.Length > maxLenth)
+                if (File.Exists(logPath))
                 {
-                    File.WriteAllText(logPath, string.Join(Environment.NewLine, lines, lines.Length - maxLenth, maxLenth));
+                    // Read and written in the encoding WriteLog uses.
+                    string[] lines = File.ReadAllLines(logPath, Encoding.Default);
+                    if (lines.Length > maxLenth)
+                    {
+                        File.WriteAllText(logPath, string.Join(Environment.NewLine, lines, lines.Length - maxLenth, maxLenth), Encoding.Default);
+                    }
                 }
             }
         }
