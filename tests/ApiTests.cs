@@ -91,7 +91,7 @@ namespace ZB_WorkAttendanceAPI.Tests
         [Fact]
         public void DevConnectTestSucceedsOnlyForAnExistingTerminal()
         {
-            // The terminal takes one session at a time: each test closes its own.
+            // The terminal takes one session at a time: each call closes its own.
             int port = service.Terminal(4371, new { SerialNumber = "CT1", MaxConnections = 1 });
             var ok = service.Get("api/DevConnectTest?DevId=T1&DevIp=127.0.0.1&DevPort=" + port);
             Assert.True((bool)ok["Result"]);

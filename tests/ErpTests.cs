@@ -90,8 +90,8 @@ namespace ZB_WorkAttendanceAPI.Tests
             // A blank answer and a terminal that cannot be reached end that terminal's turn.
             File.WriteAllText(Path.Combine(service.Devices, "BLANK1.txt"), "\n");
             File.WriteAllText(Path.Combine(service.Devices, "OFF1.txt"), "C:9:DATA UPDATE USERINFO PIN=1001\tName=Li Si\n");
-            service.Send(System.Net.Http.HttpMethod.Post, "api/DevInfo", new[] { "BLANK1", "OFF1" }.Select(sn => new { Dev_Id = sn, Dev_SerialNumber = sn, Dev_Name = sn, Dev_Ip = "127.0.0.1", Dev_Port = "4999" })
-                .Concat(new[] { new { Dev_Id = "CMD1", Dev_SerialNumber = "CMD1", Dev_Name = "CMD1", Dev_Ip = "127.0.0.1", Dev_Port = port.ToString() } }).ToArray());
+            service.Send(System.Net.Http.HttpMethod.Post, "api/DevInfo", new[] { "BLANK1", "OFF1", "CMD1" }
+                .Select(sn => new { Dev_Id = sn, Dev_SerialNumber = sn, Dev_Name = sn, Dev_Ip = "127.0.0.1", Dev_Port = sn == "CMD1" ? port.ToString() : "4999" }).ToArray());
 
             string ack = null;
             Assert.True(ServiceFixture.Until(() => (ack = service.ErpLines().FirstOrDefault(l => l.StartsWith("/iclock/getrequest ") && l.Contains("ID=7&"))) != null, 130));
