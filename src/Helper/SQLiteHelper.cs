@@ -404,6 +404,8 @@ namespace ZB_WorkAttendanceAPI.Helper
             {
                 LogHelper.Logger.Error(ex, sql);
                 InsertErrorLog(ex.ToString(), sql);
+                command.Dispose();
+                conn.Dispose();
                 throw;
             }
         }

@@ -67,7 +67,8 @@ namespace ZB_WorkAttendedAPI.Helper
             try
             {
                 List<string> logs = new List<string>();
-                if (!string.IsNullOrWhiteSpace(message))
+                // A message without args is written as given, braces included.
+                if (!string.IsNullOrWhiteSpace(message) && args.Length > 0)
                     message = string.Format(message, args);
                 logs.Add(string.Format("{0} {1} {2}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss fff"), logType, message));
                 if (exception != null)
@@ -208,7 +209,7 @@ namespace ZB_WorkAttendedAPI.Helper
                     string[] lines = File.ReadAllLines(logPath, Encoding.Default);
                     if (lines.Length > maxLenth)
                     {
-                        File.WriteAllText(logPath, string.Join(Environment.NewLine, lines, lines.Length - maxLenth, maxLenth), Encoding.Default);
+                        File.WriteAllText(logPath, string.Join(Environment.NewLine, lines, lines.Length - maxLenth, maxLenth) + Environment.NewLine, Encoding.Default);
                     }
                 }
             }
