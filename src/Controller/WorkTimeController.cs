@@ -20,7 +20,7 @@ namespace ZB_WorkAttendanceAPI.Controller
         {
             // A new COM device object is created on each request, and one connection per call is
             // opened below.
-            zkemkeeper.CZKEM EUserData = new zkemkeeper.CZKEM();
+            zkemkeeper.CZKEM device = new zkemkeeper.CZKEM();
 
             // The device's IP and port come from the local SQLite registry, looked up by Dev_ID
             // through a bound parameter.
@@ -29,25 +29,23 @@ namespace ZB_WorkAttendanceAPI.Controller
             // this guard and fails at DevList[0] instead.
             if (DevList?.Count <= 0)
             {
-                var result = new AutoState
+                return new AutoState
                 {
                     result = false,
                     msg = "中间服务未找到该设备",
                     Dev_Id = DevId
                 };
-                return result;
             }
 
             // Dev_Port is stored as text. int.Parse throws if the stored value is not an integer.
-            if (!EUserData.Connect_Net(DevList[0].Dev_IP, int.Parse(DevList[0].Dev_Port)))
+            if (!device.Connect_Net(DevList[0].Dev_IP, int.Parse(DevList[0].Dev_Port)))
             {
-                var result = new AutoState
+                return new AutoState
                 {
                     result = false,
                     msg = "设备连接失败,请检查网络",
                     Dev_Id = DevId
                 };
-                return result;
             }
             // The device session is closed on every path once it is open.
             try
@@ -65,7 +63,7 @@ namespace ZB_WorkAttendanceAPI.Controller
                 {
                     // Keys 1 through 6 correspond to F1 through F6. Any single failed read aborts the
                     // whole request, so the caller gets either all six states or none.
-                    if (EUserData.SSR_GetShortkey(i, ref ID, ref K1, ref StateName, ref Time, ref date))
+                    if (device.SSR_GetShortkey(i, ref ID, ref K1, ref StateName, ref Time, ref date))
                     {
                         var state = new AutoStateModel();
                         state.ID = i;
@@ -81,28 +79,26 @@ namespace ZB_WorkAttendanceAPI.Controller
                     }
                     else
                     {
-                        var result_1 = new AutoState
+                        return new AutoState
                         {
                             result = false,
                             msg = "获取信息失败",
                             Dev_Id = DevId
                         };
-                        return result_1;
                     }
                 }
 
-                var result2 = new AutoState
+                return new AutoState
                 {
                     result = true,
                     msg = "",
                     data = stateModels,
                     Dev_Id = DevId
                 };
-                return result2;
             }
             finally
             {
-                EUserData.Disconnect();
+                device.Disconnect();
             }
         }
 
@@ -112,29 +108,26 @@ namespace ZB_WorkAttendanceAPI.Controller
         public ResultModel Put(PutAutoStateModel stateModels)
         {
             // Put mirrors Get: look up the device, connect, then write all six keys in order.
-            zkemkeeper.CZKEM EUserData = new zkemkeeper.CZKEM();
+            zkemkeeper.CZKEM device = new zkemkeeper.CZKEM();
             var DevList = SQLiteHelper.SQLite.ExecuteQuery<WADeviceInfo>(@"select * from WADeviceInfo where Dev_ID = @DevId;", new SQLiteParameter("@DevId", stateModels.Dev_Id));
             // A null query result is not caught here either, because the null-conditional
             // comparison is false.
             if (DevList?.Count <= 0)
             {
-                var result = new ResultModel
+                return new ResultModel
                 {
                     result = false,
                     msg = "中间服务未找到该设备"
-
                 };
-                return result;
             }
 
-            if (!EUserData.Connect_Net(DevList[0].Dev_IP, int.Parse(DevList[0].Dev_Port)))
+            if (!device.Connect_Net(DevList[0].Dev_IP, int.Parse(DevList[0].Dev_Port)))
             {
-                var result = new ResultModel
+                return new ResultModel
                 {
                     result = false,
                     msg = "设备连接失败,请检查网络"
                 };
-                return result;
             }
 
             // The device session is closed on every path once it is open.
@@ -149,29 +142,25 @@ namespace ZB_WorkAttendanceAPI.Controller
                     var data = stateModels.data.FirstOrDefault(t => t.ID == i);
                     // The second and third arguments are fixed at 1 and i - 1, so key 1 is written
                     // with 0, key 2 with 1, and so on. The client cannot set them.
-                    if (!EUserData.SSR_SetShortkey(i, 1, i - 1, data.StateName, data.AutoStateEnable, data.StateTime))
+                    if (!device.SSR_SetShortkey(i, 1, i - 1, data.StateName, data.AutoStateEnable, data.StateTime))
                     {
-                        var result = new ResultModel
+                        return new ResultModel
                         {
                             result = false,
                             msg = "更新信息失败"
                         };
-                        return result;
                     }
                 }
 
+                return new ResultModel
                 {
-                    var result = new ResultModel
-                    {
-                        result = true,
-                        msg = ""
-                    };
-                    return result;
-                }
+                    result = true,
+                    msg = ""
+                };
             }
             finally
             {
-                EUserData.Disconnect();
+                device.Disconnect();
             }
         }
     }
