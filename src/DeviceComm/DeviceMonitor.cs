@@ -58,15 +58,15 @@ namespace ZB_WorkAttendanceAPI.DeviceComm
                 {
                     foreach (var dev in deviceList)
                     {
-                        string devID = dev.Dev_ID.ToString().Trim();
+                        string devID = dev.Dev_ID.Trim();
                         int port = 0;
                         // A duplicate Dev_ID or a non-numeric port is skipped, so each device gets
                         // at most one monitor.
-                        if (!devMonitorList.ContainsKey(devID) && int.TryParse(dev.Dev_Port.ToString(), out port))
+                        if (!devMonitorList.ContainsKey(devID) && int.TryParse(dev.Dev_Port, out port))
                         {
                             MonitorTaskModel monitorTask = new MonitorTaskModel();
 
-                            monitorTask.IP = dev.Dev_IP.ToString().Trim();
+                            monitorTask.IP = dev.Dev_IP.Trim();
                             monitorTask.Port = port;
                             monitorTask.DevId = devID;
                             monitorTask.SerialNumber = dev.Dev_SerialNumber;
@@ -125,7 +125,7 @@ namespace ZB_WorkAttendanceAPI.DeviceComm
 
                             monitorTask.IP = dr["Dev_IP"].ToString().Trim();
                             monitorTask.Port = port;
-                            monitorTask.DevId = dr["Dev_ID"].ToString().Trim();
+                            monitorTask.DevId = devID;
                             // Each tick builds a new monitor and COM object per device, separate
                             // from the long-running monitors in devMonitorList; AsyncData disconnects it.
                             monitorTask.taskCancel = new CancellationTokenSource();

@@ -97,8 +97,8 @@ namespace ZB_WorkAttendanceAPI.DeviceComm
                                             var keyValues = new Dictionary<string, string>();
                                             foreach (var content in contents)
                                             {
-                                                var item2 = content.Split(new char[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
-                                                keyValues.Add(item2[0], item2.Length >= 2 ? item2[1] : "");
+                                                var pair = content.Split(new char[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
+                                                keyValues.Add(pair[0], pair.Length >= 2 ? pair[1] : "");
                                             }
                                             if (keyValues.ContainsKey("PIN") && keyValues.ContainsKey("Name"))
                                             {
@@ -148,8 +148,8 @@ namespace ZB_WorkAttendanceAPI.DeviceComm
                                         var keyValues = new Dictionary<string, string>();
                                         foreach (var content in contents)
                                         {
-                                            var item2 = content.Split(new char[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
-                                            keyValues.Add(item2[0], item2.Length >= 2 ? item2[1] : "");
+                                            var pair = content.Split(new char[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
+                                            keyValues.Add(pair[0], pair.Length >= 2 ? pair[1] : "");
                                         }
                                         string sName = string.Empty;
                                         string sPwrd = string.Empty;
